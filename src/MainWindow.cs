@@ -200,8 +200,8 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
 
 
         /// <summary>
-        /// Prefixes a counter until the name is free, e.g. "a.xsd" taken gives "1a.xsd", then
-        /// "21a.xsd" as prefixes accumulate.
+        /// Prefixes a counter to the plain name until the name is free, e.g. "a.xsd" taken gives
+        /// "1a.xsd", then "2a.xsd".
         /// </summary>
         private string generateUniqueLocalFile(string location)
         {
@@ -211,7 +211,7 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
                 int i = 1;
                 do
                 {
-                    result = i + result;
+                    result = i + convertUrlToFileName(location);
                     i++;
                 } while (importedSchemas.Values.Contains(result));
             }
@@ -334,9 +334,7 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
                         }
                         else
                         {
-                            // The location text is stored as the local name, which may hold
-                            // slashes or colons.
-                            importedWsdl.Add(wsdlHashCode, location.Value);
+                            importedWsdl.Add(wsdlHashCode, convertUrlToFileName(location.Value));
                             BaseAddress = new Uri(externalFile);
                         }
                     }
