@@ -15,7 +15,7 @@ using Xunit;
 
 public class MainWindowTests : IDisposable
 {
-    private readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+    private readonly string dir = Path.Combine(Path.GetFullPath(Path.GetTempPath()), Path.GetRandomFileName());
 
     public MainWindowTests()
     {
