@@ -124,7 +124,10 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
                 try
                 {
                     // DTDs are ignored so a DOCTYPE in a downloaded file does not stop the load.
-                    return XDocument.Load(new XmlTextReader(url) { XmlResolver = xmlResolver, DtdProcessing = DtdProcessing.Ignore });
+                    using (XmlTextReader reader = new XmlTextReader(url) { XmlResolver = xmlResolver, DtdProcessing = DtdProcessing.Ignore })
+                    {
+                        return XDocument.Load(reader);
+                    }
                 }
                 catch (WebException ex)
                 {
@@ -170,7 +173,7 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
             XElement wsdl_definition = wsdlDocument.Element(XName.Get("definitions", Namespaces.wsdlNS.NamespaceName));
             if (wsdl_definition != null)
             {
-                targetNamespace = wsdl_definition.Attribute("targetNamespace").Value;
+                targetNamespace = (string)wsdl_definition.Attribute("targetNamespace");
 
                 string local = convertUrlToFileName(fileName);
                 // Documents are recognised by the hash of their text, so the same WSDL reached
@@ -238,7 +241,7 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
                     }
                     Uri oldBaseAddress = BaseAddress;
                     string externalFile = resolvePath(schemaLocation.Value);
-                    string key = nst.Value + externalFile;
+                    string key = (string)nst + externalFile;
                     // A schema seen before only gets its reference pointed at the existing local
                     // file.
                     if (importedSchemas.ContainsKey(key))

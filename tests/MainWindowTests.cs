@@ -37,6 +37,7 @@ public class MainWindowTests : IDisposable
             "<xs:import namespace='urn:a' schemaLocation='a/a.xsd'/>" +
             "<xs:import namespace='urn:c' schemaLocation='wsdl/common.xsd'/>" +
             "<xs:include schemaLocation='types.xsd'/>" +
+            "<xs:import schemaLocation='n/none.xsd'/>" +
             "</xs:schema></wsdl:types>"));
         Write("wsdl/other.wsdl", Wsdl("<wsdl:types><xs:schema targetNamespace='urn:o'>" +
             "<xs:import namespace='urn:c' schemaLocation='common.xsd'/></xs:schema></wsdl:types>"));
@@ -46,6 +47,8 @@ public class MainWindowTests : IDisposable
         Write("a/a.xsd", Schema("urn:a", "<xs:include schemaLocation='types.xsd'/>"));
         Write("a/types.xsd", Schema("urn:a", ""));
         Write("types.xsd", Schema("urn:m", ""));
+        Write("n/none.xsd", "<xs:schema xmlns:xs='http://www.w3.org/2001/XMLSchema'><xs:include schemaLocation='n.xsd'/></xs:schema>");
+        Write("n/n.xsd", Schema("urn:n", ""));
         string zip = Path.Combine(dir, "out.zip");
 
         using (var window = NewWindow(Path.Combine(dir, "main.wsdl"), zip))
@@ -54,9 +57,10 @@ public class MainWindowTests : IDisposable
         }
 
         var files = ReadZip(zip);
-        Assert.Equal(new[] { "1types.xsd", "2types.xsd", "Entry.wsdl", "a_a.xsd", "common.xsd", "types.xsd", "wsdl_other.wsdl", "xsd_types.xsd" },
+        Assert.Equal(new[] { "1types.xsd", "2types.xsd", "Entry.wsdl", "a_a.xsd", "common.xsd", "n.xsd", "n_none.xsd", "types.xsd", "wsdl_other.wsdl", "xsd_types.xsd" },
             files.Keys.OrderBy(name => name, StringComparer.Ordinal));
-        Assert.Equal(new[] { "wsdl_other.wsdl", "xsd_types.xsd", "a_a.xsd", "common.xsd", "2types.xsd" }, References(files["Entry.wsdl"]));
+        Assert.Equal(new[] { "wsdl_other.wsdl", "xsd_types.xsd", "a_a.xsd", "common.xsd", "2types.xsd", "n_none.xsd" }, References(files["Entry.wsdl"]));
+        Assert.Equal(new[] { "n.xsd" }, References(files["n_none.xsd"]));
         Assert.Equal(new[] { "common.xsd" }, References(files["wsdl_other.wsdl"]));
         Assert.Equal(new[] { "types.xsd" }, References(files["common.xsd"]));
         Assert.Equal(new[] { "1types.xsd" }, References(files["a_a.xsd"]));
