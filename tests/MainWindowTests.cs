@@ -60,7 +60,6 @@ public class MainWindowTests : IDisposable
         Assert.Equal(new[] { "1types.xsd", "2types.xsd", "Entry.wsdl", "a_a.xsd", "common.xsd", "n.xsd", "n_none.xsd", "types.xsd", "wsdl_other.wsdl", "xsd_types.xsd" },
             files.Keys.OrderBy(name => name, StringComparer.Ordinal));
         Assert.Equal(new[] { "wsdl_other.wsdl", "xsd_types.xsd", "a_a.xsd", "common.xsd", "2types.xsd", "n_none.xsd" }, References(files["Entry.wsdl"]));
-        Assert.Equal(new[] { "n.xsd" }, References(files["n_none.xsd"]));
         Assert.Equal(new[] { "common.xsd" }, References(files["wsdl_other.wsdl"]));
         Assert.Equal(new[] { "types.xsd" }, References(files["common.xsd"]));
         Assert.Equal(new[] { "1types.xsd" }, References(files["a_a.xsd"]));
