@@ -56,7 +56,7 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
             // deletes it whatever happens.
             string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             temporaryFolder = new DirectoryInfo(path);
-            updatGui(false);
+            updateGui(false);
 
             try
             {
@@ -108,7 +108,7 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
                 {
                     temporaryFolder.Delete(true);
                 }
-                updatGui(true);
+                updateGui(true);
             }
         }
 
@@ -151,7 +151,7 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
             return null;
         }
 
-        private void updatGui(bool enabled)
+        private void updateGui(bool enabled)
         {
             this.Cursor = enabled ? Cursors.Default : Cursors.WaitCursor;
             txtZipFile.Enabled = enabled;
@@ -382,7 +382,7 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
 
         private void txtWsdlUrl_TextChanged(object sender, EventArgs e)
         {
-            updatGui(true);
+            updateGui(true);
         }
 
 
