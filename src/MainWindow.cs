@@ -185,14 +185,14 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
                 XElement wsdl_types = wsdl_definition.Element(XName.Get("types", Namespaces.wsdlNS.NamespaceName));
                 if (wsdl_types != null)
                 {
-                    foreach (var schema in wsdl_types.Elements(XName.Get("schema", Namespaces.xslNS.NamespaceName)))
+                    foreach (var schema in wsdl_types.Elements(XName.Get("schema", Namespaces.xsdNS.NamespaceName)))
                     {
                         importExternalSchemaFiles(schema);
                     }
                 }
             }
 
-            var result = wsdlDocument.Elements(XName.Get("schema", Namespaces.xslNS.NamespaceName));
+            var result = wsdlDocument.Elements(XName.Get("schema", Namespaces.xsdNS.NamespaceName));
             foreach (var schema in result)
             {
                 importExternalSchemaFiles(schema);
@@ -224,8 +224,8 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
 
         private void importExternalSchemaFiles(XElement wsdl_definitions)
         {
-            var result1 = wsdl_definitions.Elements(XName.Get("import", Namespaces.xslNS.NamespaceName));
-            var result2 = wsdl_definitions.Elements(XName.Get("include", Namespaces.xslNS.NamespaceName));
+            var result1 = wsdl_definitions.Elements(XName.Get("import", Namespaces.xsdNS.NamespaceName));
+            var result2 = wsdl_definitions.Elements(XName.Get("include", Namespaces.xsdNS.NamespaceName));
 
             foreach (var import in result1.Union(result2).ToList())
             {
