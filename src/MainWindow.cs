@@ -222,12 +222,12 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
             return result;
         }
 
-        private void importExternalSchemaFiles(XElement wsdl_definitions)
+        private void importExternalSchemaFiles(XElement schema)
         {
-            var result1 = wsdl_definitions.Elements(XName.Get("import", Namespaces.xsdNS.NamespaceName));
-            var result2 = wsdl_definitions.Elements(XName.Get("include", Namespaces.xsdNS.NamespaceName));
+            var imports = schema.Elements(XName.Get("import", Namespaces.xsdNS.NamespaceName));
+            var includes = schema.Elements(XName.Get("include", Namespaces.xsdNS.NamespaceName));
 
-            foreach (var import in result1.Union(result2).ToList())
+            foreach (var import in imports.Union(includes).ToList())
             {
                 var schemaLocation = import.Attribute("schemaLocation");
                 var nst = import.Attribute("namespace");
@@ -237,7 +237,7 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
                     {
                         // Include carries no namespace attribute; the including schema's
                         // targetNamespace stands in so the key still separates schemas.
-                        nst = wsdl_definitions.Attribute("targetNamespace");
+                        nst = schema.Attribute("targetNamespace");
                     }
                     Uri oldBaseAddress = BaseAddress;
                     string externalFile = resolvePath(schemaLocation.Value);
