@@ -175,11 +175,10 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
             {
                 targetNamespace = (string)wsdl_definition.Attribute("targetNamespace");
 
-                string local = convertUrlToFileName(fileName);
                 // Documents are recognised by the hash of their text, so the same WSDL reached
                 // through different URLs maps to one entry.
                 long wsdlHashCode = wsdlDocument.ToString().GetHashCode();
-                importedWsdl[wsdlHashCode] = local;
+                importedWsdl[wsdlHashCode] = convertUrlToFileName(fileName);
 
                 importExternalWsdlFiles(wsdl_definition);
                 XElement wsdl_types = wsdl_definition.Element(XName.Get("types", Namespaces.wsdlNS.NamespaceName));
@@ -192,8 +191,7 @@ namespace SoapClientGenerator.Tools.WsdlRetriever
                 }
             }
 
-            var result = wsdlDocument.Elements(XName.Get("schema", Namespaces.xsdNS.NamespaceName));
-            foreach (var schema in result)
+            foreach (var schema in wsdlDocument.Elements(XName.Get("schema", Namespaces.xsdNS.NamespaceName)))
             {
                 importExternalSchemaFiles(schema);
             }
